@@ -1049,7 +1049,8 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.MercurialProvider
                         file.RevisionKey = changeset2.Hash;
                         file.Revision = changeset2.Hash.Substring(0, 12);
                         file.LastUpdated = changeset2.Timestamp;
-                        file.Size = (int)fileInfo.Length;
+                        //A file that the revision or a later one removed is no longer on disk: it is listed with size 0
+                        file.Size = fileInfo.Exists ? (int)fileInfo.Length : 0;
                         // Mercurial actions are mapped to the tracker's action set; see
                         // ConvertAction.
                         file.Action = ConvertAction(pathAction.Action);
