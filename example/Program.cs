@@ -52,18 +52,14 @@ namespace Example
 						sortProperty = value.Split(':')[0];
 						sortAscending = !value.EndsWith(":desc");
 					}
-					else if (property == "Size")
+					else if (new[] { "Name", "Author", "Revision", "Action", "Message", "ContentChanged", "PropertiesChanged", "Size", "LastUpdated", "UpdateDate" }.Contains(property))
 					{
-						(filters = filters ?? new Hashtable())[property] = int.Parse(value);
-					}
-					else if (property == "LastUpdated" || property == "UpdateDate")
-					{
+						//Size is a number, the dates a range FROM..TO whose either side may be empty, the rest text
 						string[] dates = value.Split(new[] { ".." }, StringSplitOptions.None);
-						(filters = filters ?? new Hashtable())[property] = new DateRange { StartDate = ParseDate(dates[0]), EndDate = ParseDate(dates[1]) };
-					}
-					else if (new[] { "Name", "Author", "Revision", "Action", "Message", "ContentChanged", "PropertiesChanged" }.Contains(property))
-					{
-						(filters = filters ?? new Hashtable())[property] = value;
+						filters = filters ?? new Hashtable();
+						filters[property] = property == "Size" ? int.Parse(value)
+							: property == "LastUpdated" || property == "UpdateDate" ? new DateRange { StartDate = ParseDate(dates[0]), EndDate = ParseDate(dates[1]) }
+							: (object)value;
 					}
 					else
 					{
