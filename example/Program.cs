@@ -107,7 +107,7 @@ namespace Example
 						break;
 					case "open":
 						VersionControlFileStream stream = plugIn.OpenFile(token, key, plain.Count > 1 ? plain[1] : null);
-						Console.Write(new StreamReader(stream.DataStream).ReadToEnd());
+						stream.DataStream.CopyTo(Console.OpenStandardOutput());
 						plugIn.CloseFile(stream);
 						break;
 					case "revisions":

@@ -74,7 +74,8 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.MercurialProvider
                 //Build the URL string
                 if (credentials.UserName.ToLowerInvariant().Trim() != ANONYMOUS_USER)
                 {
-                    string loginCreds = credentials.UserName.Trim() + ":" + credentials.Password.Trim() + "@";
+                    //Reserved characters such as @, : or / are escaped so they stay inside the user name and password
+                    string loginCreds = Uri.EscapeDataString(credentials.UserName.Trim()) + ":" + Uri.EscapeDataString(credentials.Password.Trim()) + "@";
                     connection = connection.Replace(uri.Scheme + "://", uri.Scheme + "://" + loginCreds);
                 }
 
@@ -344,9 +345,20 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.MercurialProvider
                 }
                 // The key is passed as given, relative to the repository the command runs in.
                 catCommand.Files.Add(fileKey);
-                string fileContents = repository.Cat(catCommand);
-                // The stream holds the UTF-8 bytes of the text returned by hg cat.
-                byte[] fileBytes = Encoding.UTF8.GetBytes(fileContents);
+                // hg cat writes the file's bytes unchanged to a temporary file, since its printed text would not keep
+                // binary contents; the stream holds those bytes.
+                string tempPath = Path.GetTempFileName();
+                byte[] fileBytes;
+                try
+                {
+                    catCommand.AddArgument("-o" + tempPath);
+                    repository.Cat(catCommand);
+                    fileBytes = File.ReadAllBytes(tempPath);
+                }
+                finally
+                {
+                    File.Delete(tempPath);
+                }
                 MemoryStream ms = new MemoryStream(fileBytes);
 
                 //Package up into stream object
@@ -448,20 +460,24 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.MercurialProvider
         /// <returns>The relative path uri</returns>
         private string ConvertPathToUri(string repoPath, string windowsPath)
         {
+            //The root itself gives ""; without a trailing slash MakeRelativeUri would make it "../<name>"
+            if (Path.GetFullPath(windowsPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) == Path.GetFullPath(repoPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
+            {
+                return "";
+            }
             //Add any missing trailing slash so it interprets it as a directory
             if (repoPath.Length > 0 && repoPath[repoPath.Length - 1] != '/')
             {
                 // MakeRelativeUri treats a base without a trailing slash as a file and would drop
                 // its last folder. Local paths end without '/', so one is always added here.
-                // Example: base "C:\data\repo" and "C:\data\repo\src\a.cs" give "src/a.cs", and
-                // the root itself gives "".
+                // Example: base "C:\data\repo" and "C:\data\repo\src\a.cs" give "src/a.cs".
                 repoPath = repoPath + "/";
             }
             Uri uri1 = new Uri(repoPath);
             Uri uri2 = new Uri(windowsPath);
             Uri uri3 = uri1.MakeRelativeUri(uri2);
-            // The result is URI-escaped, so a space appears as "%20".
-            return uri3.ToString();
+            // The result is URI-escaped, so it is unescaped to the plain path that the other calls combine with the root.
+            return Uri.UnescapeDataString(uri3.ToString());
         }
 
 		/// <summary>
@@ -1386,9 +1402,9 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.MercurialProvider
 				}
 				string localPath = CombineRepositoryPath(authToken.RepositoryPath, folderKey);
 				DirectoryInfo directoryInfo = new DirectoryInfo(localPath);
-				// Parent is null only at a drive root. For the repository root itself, the parent
-				// lies outside it and is converted to a relative URI like the others.
-				if (directoryInfo.Parent == null)
+				// Parent is null only at a drive root. The repository root's parent lies outside
+				// the repository, so the root has none either.
+				if (directoryInfo.Parent == null || ConvertPathToUri(authToken.RepositoryPath, directoryInfo.FullName) == "")
 				{
 					//We're at the root
 					return "";

@@ -23,6 +23,8 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.MercurialProvider.Tests
 		public readonly string Id = Guid.NewGuid().ToString("N");
 		/// <summary>The source repository</summary>
 		public readonly string Source;
+		/// <summary>The contents of src/lib/a b.bin, which are no UTF-8 text</summary>
+		public static readonly byte[] Binary = { 0x89, 0x50, 0x00, 0xFF, 0xFE, 0x80, 0x0A };
 		/// <summary>The full hashes of revisions 0 to 3</summary>
 		public readonly string[] Hashes;
 
@@ -41,7 +43,8 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.MercurialProvider.Tests
 			Commit(Source, "Bob <bob@example.com>", "2026-02-05", "fix a [RQ:0012] [tk:5]");
 			Commit(Source, "Cy", "2026-03-05", "remove old [RQ:123]", "rm", "old.txt");
 			File.WriteAllText(Path.Combine(Source, "notes.txt"), "n\n");
-			Commit(Source, "Dee", "2026-04-05", "notes", "add", "notes.txt");
+			File.WriteAllBytes(Path.Combine(Source, "src", "lib", "a b.bin"), Binary);
+			Commit(Source, "Dee", "2026-04-05", "notes", "add", "notes.txt", "src/lib/a b.bin");
 			Hashes = Enumerable.Range(0, 4).Select(revision => Hg(Source, "log", "-r", revision.ToString(), "-T", "{node}")).ToArray();
 		}
 
@@ -99,9 +102,9 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.MercurialProvider.Tests
 			token = Initialize("file://" + repository.Source, "anonymous", null);
 		}
 
-		private AuthenticationToken Initialize(string connection, string user, string hgPath)
+		private AuthenticationToken Initialize(string connection, string user, string hgPath, string password = "secret")
 		{
-			return (AuthenticationToken)plugIn.Initialize(connection, new NetworkCredential(user, "secret"), new Dictionary<string, string>(), new EventLog("Application", ".", "MercurialTests"), hgPath, null, null, null, null);
+			return (AuthenticationToken)plugIn.Initialize(connection, new NetworkCredential(user, password), new Dictionary<string, string>(), new EventLog("Application", ".", "MercurialTests"), hgPath, null, null, null, null);
 		}
 
 		private static Hashtable Filter(string property, object value)
@@ -146,9 +149,9 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.MercurialProvider.Tests
 				{
 					Thread.Sleep(100);
 				}
-				AuthenticationToken served = Initialize("http://127.0.0.1:" + port + "/", "ann", null);
+				AuthenticationToken served = Initialize("http://127.0.0.1:" + port + "/", "ann", null, "se/cr@t");
 				clone = served.RepositoryPath;
-				Assert.Equal("http://ann:secret@127.0.0.1:" + port + "/", served.Connection);
+				Assert.Equal("http://ann:se%2Fcr%40t@127.0.0.1:" + port + "/", served.Connection);
 				Assert.Equal(4, plugIn.RetrieveRevisions(served, "", true, null).Count);
 			}
 			finally
@@ -203,6 +206,7 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.MercurialProvider.Tests
 		{
 			Assert.Equal("lib", plugIn.RetrieveFolder(token, "/src/lib").Name);
 			Assert.Equal("src", plugIn.RetrieveParentFolderKey(token, "src/lib"));
+			Assert.Equal("", plugIn.RetrieveParentFolderKey(token, "/"));
 			VersionControlFolder folder = plugIn.RetrieveFolderByFile(token, "/src/lib/l.cs");
 			Assert.Equal("src/lib", folder.FolderKey);
 			Assert.Equal("lib", folder.Name);
@@ -219,6 +223,10 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.MercurialProvider.Tests
 			Assert.Equal("notes.txt", Assert.Single(plugIn.RetrieveFilesByFolder(token, "", "", true, Filter("LastUpdated", range))).Name);
 			VersionControlFile a = Assert.Single(plugIn.RetrieveFilesByFolder(token, "src", "", true, null));
 			Assert.Equal(new object[] { "src/a.cs", 8, "Bob" }, new object[] { a.FileKey, a.Size, a.Author });
+			//A key with a space comes unescaped, so it can be passed back
+			string spaced = plugIn.RetrieveFilesByFolder(token, "src/lib", "Name", true, null)[0].FileKey;
+			Assert.Equal("src/lib/a b.bin", spaced);
+			Assert.Equal("Dee", plugIn.RetrieveFile(token, spaced).Author);
 		}
 
 		[Fact]
@@ -239,6 +247,9 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.MercurialProvider.Tests
 				Assert.Equal(expected.Text, new StreamReader(stream.DataStream).ReadToEnd());
 				plugIn.CloseFile(stream);
 			}
+			MemoryStream binary = new MemoryStream();
+			plugIn.OpenFile(token, "src/lib/a b.bin", null).DataStream.CopyTo(binary);
+			Assert.Equal(RepositoryFixture.Binary, binary.ToArray());
 		}
 
 		[Fact]
