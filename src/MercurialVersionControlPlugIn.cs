@@ -473,11 +473,11 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.MercurialProvider
                 // Example: base "C:\data\repo" and "C:\data\repo\src\a.cs" give "src/a.cs".
                 repoPath = repoPath + "/";
             }
-            Uri uri1 = new Uri(repoPath);
-            Uri uri2 = new Uri(windowsPath);
-            Uri uri3 = uri1.MakeRelativeUri(uri2);
+            Uri repoUri = new Uri(repoPath);
+            Uri pathUri = new Uri(windowsPath);
+            Uri relativeUri = repoUri.MakeRelativeUri(pathUri);
             // The result is URI-escaped, so it is unescaped to the plain path that the other calls combine with the root.
-            return Uri.UnescapeDataString(uri3.ToString());
+            return Uri.UnescapeDataString(relativeUri.ToString());
         }
 
 		/// <summary>
