@@ -1048,23 +1048,23 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.MercurialProvider
                         FileInfo fileInfo = new FileInfo(localPath);
 
                         //Get the last commit this file was updated as of
-                        LogCommand logCommand2 = new LogCommand();
-                        logCommand2.AddArgument(fileInfo.FullName);
+                        LogCommand fileLogCommand = new LogCommand();
+                        fileLogCommand.AddArgument(fileInfo.FullName);
                         // Per file, the latest changeset touching it supplies the revision and
                         // date, while Author comes from the requested changeset.
-                        logCommand2.AddArgument("-l 1");
-                        logCommand2.Timeout = HG_TIMEOUT;
+                        fileLogCommand.AddArgument("-l 1");
+                        fileLogCommand.Timeout = HG_TIMEOUT;
 
-                        Changeset changeset2 = repository.Log(logCommand2).FirstOrDefault();
+                        Changeset lastFileChangeset = repository.Log(fileLogCommand).FirstOrDefault();
 
                         //Now the VC file
                         VersionControlFile file = new VersionControlFile();
                         file.FileKey = pathAction.Path;
                         file.Name = fileInfo.Name;
                         file.Author = changeset.AuthorName;
-                        file.RevisionKey = changeset2.Hash;
-                        file.Revision = changeset2.Hash.Substring(0, 12);
-                        file.LastUpdated = changeset2.Timestamp;
+                        file.RevisionKey = lastFileChangeset.Hash;
+                        file.Revision = lastFileChangeset.Hash.Substring(0, 12);
+                        file.LastUpdated = lastFileChangeset.Timestamp;
                         //A file that the revision or a later one removed is no longer on disk: it is listed with size 0
                         file.Size = fileInfo.Exists ? (int)fileInfo.Length : 0;
                         // Mercurial actions are mapped to the tracker's action set; see
