@@ -737,7 +737,7 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.MercurialProvider
                 if (!String.IsNullOrEmpty(revision.Message) && regex.Match(revision.Message).Success)
                 {
                     matchingRevisions.Add(revision);
-                };
+                }
             }
 
             return matchingRevisions;
