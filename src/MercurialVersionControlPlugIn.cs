@@ -186,8 +186,8 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.MercurialProvider
             string localPath = Path.Combine(repoPath, key);
             // Trailing separators are trimmed from both paths so "C:\r\" and "C:\r" compare equal.
             // GetFullPath resolves any ".." first.
-            string fullRoot = Path.GetFullPath(repoPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            string fullPath = Path.GetFullPath(localPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            string fullRoot = GetFullPathWithoutTrailingSeparator(repoPath);
+            string fullPath = GetFullPathWithoutTrailingSeparator(localPath);
             // The key may name the root itself or something under it. Requiring a separator after
             // the root stops a sibling such as "C:\repo2" from passing for root "C:\repo". The
             // comparison ignores case, like Windows paths.
@@ -197,6 +197,16 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.MercurialProvider
                 throw new ArgumentException("The path '" + key + "' is not within the repository");
             }
             return localPath;
+        }
+
+        /// <summary>
+        /// Returns the full form of a local path without any trailing separator, so two forms of one folder compare equal
+        /// </summary>
+        /// <param name="path">The local path</param>
+        /// <returns>The full path</returns>
+        private string GetFullPathWithoutTrailingSeparator(string path)
+        {
+            return Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         }
 
         #endregion
@@ -461,7 +471,7 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.MercurialProvider
         private string ConvertPathToUri(string repoPath, string windowsPath)
         {
             //The root itself gives ""; without a trailing slash MakeRelativeUri would make it "../<name>"
-            if (Path.GetFullPath(windowsPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) == Path.GetFullPath(repoPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
+            if (GetFullPathWithoutTrailingSeparator(windowsPath) == GetFullPathWithoutTrailingSeparator(repoPath))
             {
                 return "";
             }
